@@ -52,6 +52,8 @@ namespace SOLNOTEC.Devices
         public const int cDiscoveryPort = 5678;
         /// <summary>iRobot MQTT port (TCP/TLS)</summary>
         public const int cMqttPort = 8883;
+        /// <summary>the robots' manufacturer, as their devices show it</summary>
+        public const string cManufacturer = "iRobot";
 
         // the password request the robot answers over TLS
         private static readonly byte[] passwordRequest = new byte[] { 0xF0, 0x05, 0xEF, 0xCC, 0x3B, 0x29, 0x00 };

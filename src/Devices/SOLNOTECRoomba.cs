@@ -394,7 +394,7 @@ namespace SOLNOTEC.Devices
 					link.port = robotPort;
 					link.onConsole = onConsole;
 					link.onException = onException;
-					link.onReady = ready => { };
+					link.onReady = device.setOnline;
 					link.onRefused = reason => { };
 					link.onReported = reported => onRobotState(device, reported);
 

@@ -1,0 +1,2 @@
+// PLACEHOLDER
+class Program { static void Main() { } }
