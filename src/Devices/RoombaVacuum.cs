@@ -227,7 +227,7 @@ namespace SOLNOTEC.Devices {
           { 66, "Left drive stuck" },
           { 68, "Bin full" },
           { 69, "Vacuum error" },
-          { 73, "Pad removedt" },
+          { 73, "Pad removed" },
           { 74, "Water error" },
           { 75, "Vacuum error" },
           { 76, "Battery low" },
