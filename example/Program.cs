@@ -46,7 +46,7 @@ namespace SOLNOTEC.Example
             CPLLCSDKDeviceListInterlock pages = new CPLLCSDKDeviceListInterlock(new PrintingOwner(), new SOLNOTECListButtonsDevice("pages", "subpage"), "Page", 3);
 
             bool? login = roomba.checkLogin(args[1], args[2]);
-            Console.WriteLine("login: " + (login?.ToString() ?? "null"));
+            Console.WriteLine("login: " + (login == null ? "null" : login.Value ? "true" : "false"));
             roomba.Link(args[1], args[2], args.Skip(5), File.Exists(savedFile) ? File.ReadAllText(savedFile) : string.Empty);
             Console.WriteLine(usage);
 
