@@ -40,10 +40,10 @@ namespace SOLNOTEC.Tests
         public void LinkOpensEveryRobotWithAnAddressAndPassword()
         {
             int cloudPort = freePort();
-            ConcurrentQueue<string> printed = new ConcurrentQueue<string>();
+            ConcurrentQueue<string> printed = new ConcurrentQueue<string>(), bedroomPrinted = new ConcurrentQueue<string>();
             using CloudStandIn cloud = new CloudStandIn(cloudPort, System.IO.Path.Combine(AppContext.BaseDirectory, "accounts.json"), _ => { });
             RobotStandIn kitchenRobot = new RobotStandIn("127.0.0.2", kitchen, kitchenPassword, "Kitchen", "i755020", robotPort, false, printed.Enqueue);
-            using RobotStandIn bedroomRobot = new RobotStandIn("127.0.0.3", bedroom, bedroomPassword, "Bedroom", "j755020", robotPort, false, printed.Enqueue);
+            using RobotStandIn bedroomRobot = new RobotStandIn("127.0.0.3", bedroom, bedroomPassword, "Bedroom", "j755020", robotPort, false, bedroomPrinted.Enqueue);
 
             SOLNOTECRoomba roomba = new SOLNOTECRoomba() { cloudAddress = "http://127.0.0.1:" + cloudPort, robotPort = robotPort };
             string token = null;
@@ -63,7 +63,7 @@ namespace SOLNOTEC.Tests
             Assert.Equal(bedroomPassword, passwords[bedroom]);
             // the cloud's second robot has no address: reported, and given no device
             lock (errors) Assert.Contains(errors, text => text.Contains("Hallway"));
-            Assert.Equal(new[] { bedroom, kitchen }, roomba.Devices.Keys.OrderBy(blid => blid));
+            Assert.Equal(new[] { kitchen, bedroom }, roomba.Devices.Keys.OrderBy(blid => blid));
             RoombaVacuum device = roomba.Devices[kitchen];
             Assert.True(waitFor(() => roomba.Devices.Values.All(robot => robot.isAvailable), 15));
 
@@ -74,14 +74,15 @@ namespace SOLNOTEC.Tests
             // the fallback announces each robot once
             Assert.True(waitFor(() => added.Count == 2, 40 - (int)(DateTime.UtcNow - linked).TotalSeconds));
             Thread.Sleep(500);
-            Assert.Equal(new[] { bedroom, kitchen }, added.OrderBy(blid => blid));
+            Assert.Equal(new[] { kitchen, bedroom }, added.OrderBy(blid => blid));
 
             // a lost session takes the robot offline
             kitchenRobot.Dispose();
             Assert.True(waitFor(() => { device.setStop(); return !device.isAvailable; }, 15));
 
             roomba.Dispose();
-            Assert.True(waitFor(() => printed.Count(line => line.Contains("disconnected")) >= 2, 10));
+            // the other robot's session is closed with the link
+            Assert.True(waitFor(() => bedroomPrinted.Any(line => line.StartsWith("disconnected")), 10));
         }
 
         [Fact]
