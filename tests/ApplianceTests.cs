@@ -6,9 +6,9 @@ using SOLNOTEC.BaseClass;
 using SOLNOTEC.Devices;
 using Xunit;
 
-namespace SOLNOTEC.Roomba.Tests
+namespace SOLNOTEC.Tests
 {
-    // Jobs 7 and 8: a robot's reports turned into status and alerts, and the controls turned into commands.
+    // Job 5: a robot's model from its SKU. Jobs 7 and 8: a robot's reports turned into status and alerts, and the controls turned into commands.
     public class ApplianceTests
     {
         readonly List<string> alerts = new List<string>();
@@ -25,6 +25,16 @@ namespace SOLNOTEC.Roomba.Tests
         }
 
         void report(string json) => vacuum.apply(JObject.Parse(json));
+
+        [Fact]
+        public void modelFromTheSku()
+        {
+            // Created from discovery as SOLNOTECRoomba.openLink does; model names are hidden strings, so only isMop and the fallback show.
+            RoombaVacuum robot(string sku) => new RoombaVacuum(new RoombaRobotInfo { blid = "B2", name = "", sku = sku, ip = "127.0.0.1", firmware = "1.0" });
+            Assert.Equal(SOLNOTECApplianceDevice.cFloorCleaningRobot, robot("m611220").applianceType);
+            Assert.Equal(SOLNOTECApplianceDevice.cVacuumCleaner, robot("i755020").applianceType);
+            Assert.EndsWith("Z123", robot("Z123").Name);
+        }
 
         [Fact]
         public void reportsStatusAlertsAndExtras()

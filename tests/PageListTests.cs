@@ -3,7 +3,7 @@ using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Device;
 using Xunit;
 
-namespace SOLNOTEC.Roomba.Tests
+namespace SOLNOTEC.Tests
 {
     // Job 9: an interlocked page list shows one page through its owner and hides the others.
     public class PageListTests : ICPLLCOwner
