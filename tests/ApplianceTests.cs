@@ -44,7 +44,7 @@ namespace SOLNOTEC.Tests
             Assert.Equal("Charging", vacuum.statusText);
             Assert.True(vacuum.hasFullState);
 
-            report("{cleanMissionStatus:{cycle:'clean',phase:'run',expireM:20,sqft:500},batPct:80,carpetBoost:false,vacHigh:true,"
+            report("{cleanMissionStatus:{cycle:'clean',phase:'run',mssnM:20,sqft:500},batPct:80,carpetBoost:false,vacHigh:true,"
                  + "twoPass:true,openOnly:false,binPause:{high:3,low:1},noAutoPasses:false,edge:true,eco:1}");
             Assert.Equal(SOLNOTECApplianceStatus.running, vacuum.status);
             Assert.Equal("Cleaning", vacuum.statusText);

@@ -153,9 +153,10 @@ namespace SOLNOTEC.Devices
             // Only the two password or authorisation reasons mark the link refused; any other
             // refusal leaves reconnecting running.
             if (reason != SOLNOTECPlatform.decodeString(1744292690) && reason != SOLNOTECPlatform.decodeString(1744292787)) return;
-            // Stops every further redial until Link is called again, so a rejected password is not
-            // resent over and over.
+            // Stops every further redial, the transport's own included, until Link is called again,
+            // so a rejected password is not resent over and over.
             wasRefused = true;
+            tcp.autoReconnect = false;
             onRefused?.Invoke(reason);
         }
 

@@ -434,7 +434,7 @@ namespace SOLNOTEC.Devices {
                 currentCycle = str(cleanMissionStatus?["cycle"]);
                 // The ?? keeps the last known figure when a message omits the field. A message
                 // carrying an explicit zero does reset it, though.
-                assignMinutes(toInt(cleanMissionStatus?["expireM"]) ?? minutesCleaned);
+                assignMinutes(toInt(cleanMissionStatus?["mssnM"]) ?? minutesCleaned);
                 assignArea(toInt(cleanMissionStatus?["sqft"]) ?? areaCleaned);
                 this.assignBattery(toInt(state["batPct"]) ?? battery);
                 // This is true only once both a mission block and a battery level have appeared

@@ -474,15 +474,15 @@ namespace SOLNOTEC.Devices
 
 			try
 			{
-				// Passwords are noted before the sweep, so a changed password can be spotted
+				// Passwords and addresses are noted before the sweep, so a changed one can be spotted
 				// afterwards. A robot first found by this sweep is not in the map, so no link is
 				// opened for it here.
-				Dictionary<string, string> passwords = robotsCopy().ToDictionary(robot => robot.blid, robot => robot.password);
+				Dictionary<string, (string password, string ip)> known = robotsCopy().ToDictionary(robot => robot.blid, robot => (robot.password, robot.ip));
 
 				discoverRobots();
 
-				List<RoombaRobotInfo> lost = robotsCopy().Where(robot => passwords.TryGetValue(robot.blid, out string password) && robot.password != password).ToList();
-				// Nothing is saved or reopened unless a password actually changed.
+				List<RoombaRobotInfo> lost = robotsCopy().Where(robot => known.TryGetValue(robot.blid, out (string password, string ip) was) && (robot.password != was.password || robot.ip != was.ip)).ToList();
+				// Nothing is saved or reopened unless a password or an address actually changed.
 				if (lost.Count == 0) return;
 
 				saveCredentials();
