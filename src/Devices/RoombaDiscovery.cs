@@ -102,23 +102,23 @@ namespace SOLNOTEC.Devices
                     List<IPEndPoint> targets = SOLNOTECUdp.broadcastTargets(cDiscoveryPort, onConsole, onException);
                     // A null address list counts as empty; entries that do not parse as an IP
                     // address are skipped without feedback.
-                    foreach (string str in addresses ?? new string[0])
+                    foreach (string address in addresses ?? new string[0])
                     {
-                        IPAddress ipAddress;
-                        if (IPAddress.TryParse((str ?? string.Empty).Trim(), out ipAddress))
-                            targets.Add(new IPEndPoint(ipAddress, cDiscoveryPort));
+                        IPAddress parsed;
+                        if (IPAddress.TryParse((address ?? string.Empty).Trim(), out parsed))
+                            targets.Add(new IPEndPoint(parsed, cDiscoveryPort));
                     }
 
                     // At least one second of listening even when seconds is zero or negative.
-                    DateTime dateTime = DateTime.UtcNow.AddSeconds(Math.Max(1, seconds));
+                    DateTime deadline = DateTime.UtcNow.AddSeconds(Math.Max(1, seconds));
                     // At most three send rounds one second apart, and fewer when the deadline
                     // comes first; for example seconds = 2 gives two rounds.
-                    for (int i = 0; i < 3 && DateTime.UtcNow < dateTime; i++)
+                    for (int i = 0; i < 3 && DateTime.UtcNow < deadline; i++)
                     {
                         foreach (IPEndPoint endpoint in targets) udp.Send(bytes, endpoint);
-                        System.Threading.Thread.Sleep(1000);
+                        Thread.Sleep(1000);
                     }
-                    while (DateTime.UtcNow < dateTime) System.Threading.Thread.Sleep(250);
+                    while (DateTime.UtcNow < deadline) Thread.Sleep(250);
                 }
                 catch (Exception ex)
                 {
@@ -141,36 +141,36 @@ namespace SOLNOTEC.Devices
         {
             try
             {
-                string str1 = Encoding.UTF8.GetString(data ?? new byte[0]).Trim();
+                string text = Encoding.UTF8.GetString(data ?? new byte[0]).Trim();
                 // Cheap prefix test that rejects other datagrams before they reach the JSON
                 // parser.
-                if (!str1.StartsWith(SOLNOTECPlatform.decodeString(1744295243))) return null;
+                if (!text.StartsWith(SOLNOTECPlatform.decodeString(1744295243))) return null;
 
-                JObject jobject = JObject.Parse(str1);
-                string s1 = str(jobject[SOLNOTECPlatform.decodeString(1744295235)]);
+                JObject answer = JObject.Parse(text);
+                string hostname = str(answer[SOLNOTECPlatform.decodeString(1744295235)]);
                 // The hostname must hold a dash after at least one character; the part before it
                 // names the robot kind and the part after it is the fallback blid.
-                int index = s1.IndexOf('-');
-                if (index <= 0) return null;
+                int dash = hostname.IndexOf('-');
+                if (dash <= 0) return null;
 
-                string str2 = s1.Substring(0, index).ToLowerInvariant();
-                string s2 = str(jobject[SOLNOTECPlatform.decodeString(1744295260)]);
+                string kind = hostname.Substring(0, dash).ToLowerInvariant();
+                string blid = str(answer[SOLNOTECPlatform.decodeString(1744295260)]);
                 // A missing or empty blid field is taken from the hostname after the dash.
-                if (s2.Length == 0) s2 = s1.Substring(index + 1);
-                if ((str2 != SOLNOTECPlatform.decodeString(1744295342) && str2 != SOLNOTECPlatform.decodeString(1744295353)) || s2.Length == 0) return null;
+                if (blid.Length == 0) blid = hostname.Substring(dash + 1);
+                if ((kind != SOLNOTECPlatform.decodeString(1744295342) && kind != SOLNOTECPlatform.decodeString(1744295353)) || blid.Length == 0) return null;
 
-                string str3 = str(jobject[SOLNOTECPlatform.decodeString(1744295348)]);
+                string ip = str(answer[SOLNOTECPlatform.decodeString(1744295348)]);
                 // A robot that reports no IP gets the sender's address instead.
-                if (str3.Length == 0 && from != null) str3 = from.Address.ToString();
+                if (ip.Length == 0 && from != null) ip = from.Address.ToString();
 
                 return new RoombaRobotInfo()
                 {
-                    blid = s2,
-                    name = str(jobject[SOLNOTECPlatform.decodeString(1744295299)]),
-                    sku = str(jobject[SOLNOTECPlatform.decodeString(1744294534)]),
-                    ip = str3,
-                    mac = str(jobject[SOLNOTECPlatform.decodeString(1744295315)]),
-                    firmware = str(jobject[SOLNOTECPlatform.decodeString(1744295401)])
+                    blid = blid,
+                    name = str(answer[SOLNOTECPlatform.decodeString(1744295299)]),
+                    sku = str(answer[SOLNOTECPlatform.decodeString(1744294534)]),
+                    ip = ip,
+                    mac = str(answer[SOLNOTECPlatform.decodeString(1744295315)]),
+                    firmware = str(answer[SOLNOTECPlatform.decodeString(1744295401)])
                 };
             }
             catch { return null; }
@@ -184,48 +184,48 @@ namespace SOLNOTEC.Devices
             List<byte> received = new List<byte>();
             // Set both by received data and by a disconnect, so the wait below ends on whichever
             // comes first.
-            ManualResetEvent manualResetEvent = new ManualResetEvent(false);
+            ManualResetEvent answeredOrClosed = new ManualResetEvent(false);
             try
             {
-                using (SOLNOTECTcp solnotecTcp = new SOLNOTECTcp())
+                using (SOLNOTECTcp tcp = new SOLNOTECTcp())
                 {
                     try
                     {
-                        solnotecTcp.useTls = true;
-                        solnotecTcp.tlsHost = ip;
-                        solnotecTcp.autoReconnect = false;
-                        solnotecTcp.connectTimeout = 5;
-                        solnotecTcp.onConsole = onConsole;
-                        solnotecTcp.onException = onException;
-                        solnotecTcp.onDisconnected = (() => manualResetEvent.Set());
-                        solnotecTcp.onRx = delegate (byte[] data)
+                        tcp.useTls = true;
+                        tcp.tlsHost = ip;
+                        tcp.autoReconnect = false;
+                        tcp.connectTimeout = 5;
+                        tcp.onConsole = onConsole;
+                        tcp.onException = onException;
+                        tcp.onDisconnected = (() => answeredOrClosed.Set());
+                        tcp.onRx = delegate (byte[] data)
                         {
                             lock (received) { received.AddRange(data); }
-                            manualResetEvent.Set();
+                            answeredOrClosed.Set();
                         };
                         // An empty string means the attempt failed, which is not the same as null
                         // (password request unsupported).
-                        if (!solnotecTcp.Link(ip, cMqttPort, true) || !solnotecTcp.TxSend(passwordRequest)) return string.Empty;
+                        if (!tcp.Link(ip, cMqttPort, true) || !tcp.TxSend(passwordRequest)) return string.Empty;
 
                         // Wakes on the first chunk of data, so a reply split over several reads
                         // may be cut short; after five seconds without data the buffer is read as
                         // it stands.
-                        manualResetEvent.WaitOne(5000);
-                        byte[] byteArray;
-                        lock (received) { byteArray = received.ToArray(); }
-                        if (onConsole != null) onConsole(string.Format(SOLNOTECPlatform.decodeString(1744295365), ip, byteArray.Length));
+                        answeredOrClosed.WaitOne(5000);
+                        byte[] reply;
+                        lock (received) { reply = received.ToArray(); }
+                        if (onConsole != null) onConsole(string.Format(SOLNOTECPlatform.decodeString(1744295365), ip, reply.Length));
 
                         // A bare seven-byte reply whose last byte is 3 means the firmware does not
                         // support the password request.
-                        if (byteArray.Length == 7 && byteArray[6] == 3 && byteArray[0] == 0xF0)
+                        if (reply.Length == 7 && reply[6] == 3 && reply[0] == 0xF0)
                         {
                             unsupported = true;
                             return null;
                         }
-                        if (byteArray.Length <= 7 || byteArray[0] != 0xF0) return string.Empty;
+                        if (reply.Length <= 7 || reply[0] != 0xF0) return string.Empty;
                         // The password follows a seven-byte header; trailing NUL characters and
                         // whitespace are stripped.
-                        return Encoding.UTF8.GetString(byteArray, 7, byteArray.Length - 7).TrimEnd(new char[1]).Trim();
+                        return Encoding.UTF8.GetString(reply, 7, reply.Length - 7).TrimEnd('\0').Trim();
                     }
                     catch (Exception ex)
                     {
@@ -238,7 +238,7 @@ namespace SOLNOTEC.Devices
             {
                 // Disposed after the connection has closed, so a late callback that sets the event
                 // can still reach it.
-                if (manualResetEvent != null) manualResetEvent.Dispose();
+                answeredOrClosed.Dispose();
             }
         }
 
