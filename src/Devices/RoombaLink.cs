@@ -14,7 +14,7 @@ namespace SOLNOTEC.Devices
         private readonly string _password;
         private string _address = string.Empty;
         public string address { get => _address; private set => _address = value; }
-        private int _port = 8883;
+        private int _port = RoombaDiscovery.cMqttPort;
         public int port { get => _port; set => _port = value; }
         private SOLNOTECTcp _tcp;
         private SOLNOTECMqtt _mqtt;
@@ -66,7 +66,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke(SOLNOTECPlatform.decodeString(1744295036) + _blid + SOLNOTECPlatform.decodeString(1744296489) + ip);
             if (_disposed || string.IsNullOrEmpty(ip)) return false;
 
-            Action action;
+            Action release;
             SOLNOTECTcp tcp;
             lock (_sync)
             {
@@ -75,7 +75,7 @@ namespace SOLNOTEC.Devices
                 if (_tcp != null && _tcp.isLinked && address == ip && !wasRefused) return true;
 
                 // release a previous session
-                action = ReleaseSession();
+                release = ReleaseSession();
 
                 address = ip;
                 wasRefused = false;
@@ -118,7 +118,7 @@ namespace SOLNOTEC.Devices
             }
 
             // The old session is disposed outside the lock before the new one dials.
-            action();
+            release();
             return tcp.Link(ip, port, false);
         }
 
@@ -228,23 +228,21 @@ namespace SOLNOTEC.Devices
         public bool command(string name)
         {
             onConsole?.Invoke(SOLNOTECPlatform.decodeString(1744294981) + _blid + SOLNOTECPlatform.decodeString(1744296489) + name);
-            JObject jobject = new JObject();
-            jobject.Add(SOLNOTECPlatform.decodeString(1744295075), new JValue(name));
-            jobject.Add(SOLNOTECPlatform.decodeString(1744295101), new JValue(DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
-            jobject.Add(SOLNOTECPlatform.decodeString(1744295050), new JValue(SOLNOTECPlatform.decodeString(1744295066)));
-            JObject jo = jobject;
+            JObject message = new JObject();
+            message.Add(SOLNOTECPlatform.decodeString(1744295075), new JValue(name));
+            message.Add(SOLNOTECPlatform.decodeString(1744295101), new JValue(DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
+            message.Add(SOLNOTECPlatform.decodeString(1744295050), new JValue(SOLNOTECPlatform.decodeString(1744295066)));
             // Returns false when there is no session; publishing is fire-and-forget at QoS 0.
-            return _mqtt?.Publish(SOLNOTECPlatform.decodeString(1744295147), jo.ToString(Formatting.None), 0, false) ?? false;
+            return _mqtt?.Publish(SOLNOTECPlatform.decodeString(1744295147), message.ToString(Formatting.None), 0, false) ?? false;
         }
 
         /// <summary>publish a settings change wrapping state (QoS 0)</summary>
         public bool settings(JObject state)
         {
             onConsole?.Invoke(SOLNOTECPlatform.decodeString(1744295137) + _blid + SOLNOTECPlatform.decodeString(1744296489) + state.ToString(Formatting.None));
-            JObject jobject = new JObject();
-            jobject.Add(SOLNOTECPlatform.decodeString(1744295118), state);
-            JObject jo = jobject;
-            return _mqtt?.Publish(SOLNOTECPlatform.decodeString(1744295130), jo.ToString(Formatting.None), 0, false) ?? false;
+            JObject message = new JObject();
+            message.Add(SOLNOTECPlatform.decodeString(1744295118), state);
+            return _mqtt?.Publish(SOLNOTECPlatform.decodeString(1744295130), message.ToString(Formatting.None), 0, false) ?? false;
         }
 
         /// <summary>release the session (a disposed link is never relinked)</summary>

@@ -72,7 +72,7 @@ namespace SOLNOTEC.Devices
 		/// <summary>
 		/// MQTT port new links are opened on
 		/// </summary>
-		public int robotPort { get; set; } = 8883;
+		public int robotPort { get; set; } = RoombaDiscovery.cMqttPort;
 
 		/// <summary>
 		/// Cloud endpoint, for testing -- empty for the real thing
