@@ -283,19 +283,11 @@ namespace SOLNOTEC.Devices {
         public RoombaRobotInfo    info    { get; private set; }
 
 
-        void assignInfo(RoombaRobotInfo b) {
-            info = b;
-        }
-
         /// <summary>
         /// Identifies the vacuum's model-specific capabilities.
         /// </summary>
         public RoombaModel        model   { get; private set; }
 
-
-        void assignModel(RoombaModel b) {
-            model = b;
-        }
 
         /// <summary>
         /// Identifies the vacuum's unique hardware ID.
@@ -310,10 +302,6 @@ namespace SOLNOTEC.Devices {
         /// Indicates how full the battery appears to be, from zero to a hundred percent.
         /// </summary>
         public int             battery         { get; private set; }
-
-        void assignBattery(int b) {
-            battery = b;
-        }
 
         /// <summary>
         /// Information about the vacuum's most recent cleaning operation.
@@ -347,28 +335,16 @@ namespace SOLNOTEC.Devices {
         /// </summary>
         public int             minutesCleaned  { get; private set; }
 
-        void assignMinutes(int b) {
-            minutesCleaned = b;
-        }
-
         /// <summary>
         /// Indicates how much ground the vacuum covered cleaning, in square feet.
         /// </summary>
         public int             areaCleaned     { get; private set; }
-
-        void assignArea(int b) {
-            areaCleaned = b;
-        }
 
         /// <summary>
         /// Indicates whether an informative message from the robot included more
         /// than just a timestamp.
         /// </summary>
         public bool            hasFullState    { get; private set; }
-
-        void assignFullState(bool b) {
-            hasFullState = b;
-        }
 
 
         #endregion
@@ -383,8 +359,8 @@ namespace SOLNOTEC.Devices {
             // The lock keeps these updates from interleaving with apply and setOnline, which read
             // info and model under the same lock.
             lock (sync) {
-                this.assignInfo(fresh);
-                this.assignModel(RoombaModels.find(fresh.sku));
+                info = fresh;
+                model = RoombaModels.find(fresh.sku);
                 Model = model.ToString();
                 // An empty name or firmware string keeps the current value, but the address is
                 // always replaced.
@@ -434,12 +410,12 @@ namespace SOLNOTEC.Devices {
                 currentCycle = str(cleanMissionStatus?["cycle"]);
                 // The ?? keeps the last known figure when a message omits the field. A message
                 // carrying an explicit zero does reset it, though.
-                assignMinutes(toInt(cleanMissionStatus?["mssnM"]) ?? minutesCleaned);
-                assignArea(toInt(cleanMissionStatus?["sqft"]) ?? areaCleaned);
-                this.assignBattery(toInt(state["batPct"]) ?? battery);
+                minutesCleaned = toInt(cleanMissionStatus?["mssnM"]) ?? minutesCleaned;
+                areaCleaned = toInt(cleanMissionStatus?["sqft"]) ?? areaCleaned;
+                battery = toInt(state["batPct"]) ?? battery;
                 // This is true only once both a mission block and a battery level have appeared
                 // somewhere in the merged state. It does not depend on this one message alone.
-                this.assignFullState(cleanMissionStatus is { } && state["batPct"] is { });
+                hasFullState = cleanMissionStatus is { } && state["batPct"] is { };
       
                 string reportedName = str(state["name"]);
                 // A reported name is used only when discovery supplied none, so a name assigned
@@ -456,7 +432,7 @@ namespace SOLNOTEC.Devices {
                 // into info so that later messages with the same SKU do not repeat the lookup.
                 if (tS.Length > 0 && tS != info.sku) {
                     info.sku = tS;
-                    assignModel(RoombaModels.find(tS));
+                    model = RoombaModels.find(tS);
                     Model = model.ToString();
                 }
 
