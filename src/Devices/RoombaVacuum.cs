@@ -399,10 +399,10 @@ namespace SOLNOTEC.Devices {
                 return false;
             }
             lock (sync) {
-                string r = ToString();
+                string before = ToString();
                 // Nested objects are merged key by key rather than replaced, so a partial report
                 // that carries only some fields of, say, cleanMissionStatus leaves the other
-                // fields from earlier reports in place. The snapshot in r is taken first so the
+                // fields from earlier reports in place. The snapshot in before is taken first so the
                 // return value can compare against it.
                 merge(state, reported);
                 JObject cleanMissionStatus = state["cleanMissionStatus"] as JObject;
@@ -423,16 +423,16 @@ namespace SOLNOTEC.Devices {
                 if (reportedName.Length > 0 && info.name.Length == 0) {
                     Name = reportedName;
                 }
-                string vs = str(state["softwareVer"]);
-                if (vs.Length > 0) {
-                    FirmwareVersion = vs;
+                string firmware = str(state["softwareVer"]);
+                if (firmware.Length > 0) {
+                    FirmwareVersion = firmware;
                 }
-                string tS = str(state["sku"]);
+                string sku = str(state["sku"]);
                 // A changed SKU re-selects the model description. It also writes the new SKU back
                 // into info so that later messages with the same SKU do not repeat the lookup.
-                if (tS.Length > 0 && tS != info.sku) {
-                    info.sku = tS;
-                    model = RoombaModels.find(tS);
+                if (sku.Length > 0 && sku != info.sku) {
+                    info.sku = sku;
+                    model = RoombaModels.find(sku);
                     Model = model.ToString();
                 }
 
@@ -467,7 +467,7 @@ namespace SOLNOTEC.Devices {
                 updateStatus();
                 // Returns whether the logged summary changed, so any change that ToString does not
                 // show is reported as no change.
-                return ToString() != r;
+                return ToString() != before;
             }
         }
 
@@ -537,25 +537,25 @@ namespace SOLNOTEC.Devices {
         /// The alert time and name are recorded before the handler runs, so the handler sees them
         /// already updated.
         /// </summary>
-        void raiseAlert(string b) {
-            lastAlert = b;
+        void raiseAlert(string name) {
+            lastAlert = name;
             lastAlertTime = DateTime.Now;
-            onAlert?.Invoke(this, b);
+            onAlert?.Invoke(this, name);
         }
 
 
         void updateStatus() {
             // A cycle name other than empty, idle or evac is taken as a sign of an active mission.
             // Several of the phase tests below depend on it.
-            bool isDocked = currentCycle.Length > 0 && currentCycle != cIdle && currentCycle != cEvac;
+            bool inMission = currentCycle.Length > 0 && currentCycle != cIdle && currentCycle != cEvac;
             // These phases count as actual work. Only they set hasRun and enable Pause, and they
             // keep Evacuate disabled.
             bool isCleaningOrEmptying = currentPhase == "cleaning" || currentPhase == "run" || currentPhase == cResume || currentPhase == "evacuating";
             bool isMoving = isCleaningOrEmptying || currentPhase == "hmMidMision" || currentPhase == "waiting" || currentPhase == "spotClean" || currentPhase == cDock
-                || isDocked && (currentPhase == "charge" || currentPhase == cCleaning || currentPhase == cEvac);
+                || inMission && (currentPhase == "charge" || currentPhase == cCleaning || currentPhase == cEvac);
             if (!isAvailable) {
                 status = SOLNOTECApplianceStatus.offline;
-            } else if (currentPhase == cPause || currentPhase == "hmPostMsn" || currentPhase == "scheduleWait" || currentPhase == cStop && isDocked) {
+            } else if (currentPhase == cPause || currentPhase == "hmPostMsn" || currentPhase == "scheduleWait" || currentPhase == cStop && inMission) {
                 status = SOLNOTECApplianceStatus.paused;
             } else if (isMoving) {
                 status = SOLNOTECApplianceStatus.running;
@@ -574,10 +574,10 @@ namespace SOLNOTEC.Devices {
             string statePhase = phaseNames.TryGetValue(currentPhase, out string given) ? given : currentPhase;
             // These overrides run in order after the table lookup. A later match replaces an
             // earlier one, so a start cycle during active work always reads as cleaning.
-            if (currentPhase == "charge" && isDocked) {
+            if (currentPhase == "charge" && inMission) {
                 statePhase = cCleaning;
             }
-            if (currentPhase == cStop && isDocked) {
+            if (currentPhase == cStop && inMission) {
                 statePhase = cPaused;
             }
             if (currentCycle == "evacuating" && isCleaningOrEmptying) {
@@ -593,7 +593,7 @@ namespace SOLNOTEC.Devices {
             cycle = currentCycle == "evacuating" ? "Emptying"
                   : currentCycle == cStart    ? cCleaning
                   : currentCycle == "stop"     ? cDocked
-                  : isDocked             ? cRunning
+                  : inMission            ? cRunning
                   : string.Empty;
 
             // Start stays enabled while paused, because setStart sends resume in that case.
@@ -674,25 +674,25 @@ namespace SOLNOTEC.Devices {
         }
 
         /// <summary>
-        /// Merges d into b recursively. Where both sides hold an object under the same name, the
-        /// merge descends into it. Any other value, including arrays and nulls, replaces what b
-        /// held. Values are deep-cloned so later edits to the incoming message cannot reach the
+        /// Merges changes into target recursively. Where both sides hold an object under the same
+        /// name, the merge descends into it. Any other value, including arrays and nulls, replaces
+        /// what target held. Values are deep-cloned so later edits to the incoming message cannot reach the
         /// stored state.
         /// </summary>
-        static void merge(JObject b, JObject d) {
-            foreach (JProperty child in d.Properties()) {
+        static void merge(JObject target, JObject changes) {
+            foreach (JProperty child in changes.Properties()) {
                 // Both sides must be objects to descend. If an object arrives where a scalar used
                 // to be, or the reverse, the new value simply overwrites the old one.
-                if (b[child.Name] is JObject values && child.Value is JObject avalues) {
-                    merge(values, avalues);
+                if (target[child.Name] is JObject existing && child.Value is JObject incoming) {
+                    merge(existing, incoming);
                     continue;
                 }
-                b[child.Name] = child.Value.DeepClone();
+                target[child.Name] = child.Value.DeepClone();
             }
         }
 
-        static string str(JToken b) {
-            return RoombaDiscovery.str(b);
+        static string str(JToken token) {
+            return RoombaDiscovery.str(token);
         }
 
         /// <summary>
@@ -701,24 +701,24 @@ namespace SOLNOTEC.Devices {
         /// boolean, an object or unparsable text, which lets callers use ?? to keep their previous
         /// value.
         /// </summary>
-        static int? toInt(JToken b) {
+        static int? toInt(JToken token) {
             double d;
-            if (b == null) {
-                return (int?)null;
-            }
-            if (b.Type == JTokenType.Integer || b.Type == JTokenType.Float) {
-                // Parsing the JSON text under the invariant culture keeps a decimal point from
-                // being misread on systems whose locale uses a comma.
-                if (!double.TryParse(b.ToString(Newtonsoft.Json.Formatting.None), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out d)) {
-                    return null;
-                }
-                return new int?((int)Math.Round(d));
-            }
-            double num;
-            if (b.Type != JTokenType.String || !double.TryParse((string)b, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out num)) {
+            if (token == null) {
                 return null;
             }
-            return new int?((int)Math.Round(num));
+            if (token.Type == JTokenType.Integer || token.Type == JTokenType.Float) {
+                // Parsing the JSON text under the invariant culture keeps a decimal point from
+                // being misread on systems whose locale uses a comma.
+                if (!double.TryParse(token.ToString(Newtonsoft.Json.Formatting.None), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out d)) {
+                    return null;
+                }
+                return (int)Math.Round(d);
+            }
+            double num;
+            if (token.Type != JTokenType.String || !double.TryParse((string)token, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out num)) {
+                return null;
+            }
+            return (int)Math.Round(num);
         }
 
         /// <summary>
@@ -727,18 +727,18 @@ namespace SOLNOTEC.Devices {
         /// cliff" becomes "Stuck near a Cliff". Splitting on a single space means a double space
         /// yields an empty word, and s[0] would throw on it.
         /// </summary>
-        static string titleCase(string b) {
-            string[] strArrays = b.Split(new char[] { ' ' });
-            for (int i = 0; i < strArrays.Length; i++) {
+        static string titleCase(string text) {
+            string[] words = text.Split(new char[] { ' ' });
+            for (int i = 0; i < words.Length; i++) {
                 if (i <= 0) {
-                    strArrays[i] = string.Join("-", strArrays[i].Split(new char[] { '-' }).Select(s => char.ToUpperInvariant(s[0]) + s.Substring(1).ToLowerInvariant()));
-                } else if (minorWords.Contains(strArrays[i].ToLowerInvariant())) {
-                    strArrays[i] = strArrays[i].ToLowerInvariant();
+                    words[i] = string.Join("-", words[i].Split(new char[] { '-' }).Select(s => char.ToUpperInvariant(s[0]) + s.Substring(1).ToLowerInvariant()));
+                } else if (minorWords.Contains(words[i].ToLowerInvariant())) {
+                    words[i] = words[i].ToLowerInvariant();
                 } else {
-                    strArrays[i] = string.Join("-", strArrays[i].Split(new char[] { '-' }).Select(s => char.ToUpperInvariant(s[0]) + s.Substring(1).ToLowerInvariant()));
+                    words[i] = string.Join("-", words[i].Split(new char[] { '-' }).Select(s => char.ToUpperInvariant(s[0]) + s.Substring(1).ToLowerInvariant()));
                 }
             }
-            return string.Join(" ", strArrays);
+            return string.Join(" ", words);
         }
 
 
