@@ -676,8 +676,8 @@ namespace SOLNOTEC.Devices {
         /// <summary>
         /// Merges changes into target recursively. Where both sides hold an object under the same
         /// name, the merge descends into it. Any other value, including arrays and nulls, replaces
-        /// what target held. Values are deep-cloned so later edits to the incoming message cannot reach the
-        /// stored state.
+        /// what target held. Values are deep-cloned so later edits to the incoming message cannot
+        /// reach the stored state.
         /// </summary>
         static void merge(JObject target, JObject changes) {
             foreach (JProperty child in changes.Properties()) {
