@@ -18,7 +18,7 @@ namespace SOLNOTEC.Devices
 		// State
 		private readonly object mutex = new object();
 		/// <summary>
-		/// Guards links, robots, Devices, added and announceTimers. mutex only serialises whole
+		/// Guards links, robots, Devices, unannounced and announceTimers. mutex only serialises whole
 		/// Link calls, so timer callbacks and link reports take this lock alone and never wait on a
 		/// Link in progress.
 		/// </summary>
@@ -31,7 +31,7 @@ namespace SOLNOTEC.Devices
 		// Robots known so far, keyed by blid, enriched by the cloud and the network sweep
 		private readonly Dictionary<string, RoombaRobotInfo> robots = new Dictionary<string, RoombaRobotInfo>();
 		// Robots created but not yet announced
-		private readonly HashSet<string> added = new HashSet<string>();
+		private readonly HashSet<string> unannounced = new HashSet<string>();
 		// Robot addresses known in advance
 		private List<string> addresses = new List<string>();
 		// Robots still to be added once they have reported their state
@@ -374,9 +374,9 @@ namespace SOLNOTEC.Devices
 					device.onAlert = (d, text) => onAlert?.Invoke(d, text);
 					Devices[robot.blid] = device;
 
-					// Marks the device as not yet announced. Only announce removes it, and isAdded
+					// Marks the device as not yet announced. Only announce removes it, and isUnannounced
 					// holds back update notifications until then.
-					added.Add(robot.blid);
+					unannounced.Add(robot.blid);
 				}
 				else device.setInfo(robot);
 
@@ -424,20 +424,20 @@ namespace SOLNOTEC.Devices
 			// One announce timer at most per pending robot. Later full-state reports find the
 			// timer present and start no second one.
 			if (device.hasFullState)
-				lock (devicesMutex) if (!disposing && added.Contains(device.blid) && !announceTimers.ContainsKey(device.blid))
+				lock (devicesMutex) if (!disposing && unannounced.Contains(device.blid) && !announceTimers.ContainsKey(device.blid))
 						announceTimers[device.blid] = new SOLNOTEC.Support.SOLNOTECTimer(() => announce(device), 5.0, false, false);
 
 			// Before the robot is announced, changes are only folded into the device, so the
 			// control layer never gets an update for a device it has not been given.
-			if (updated && !isAdded(device)) onUpdate?.Invoke(device);
+			if (updated && !isUnannounced(device)) onUpdate?.Invoke(device);
 		}
 
 		/// <summary>
 		/// True if a robot is still waiting to be announced
 		/// </summary>
-		private bool isAdded(RoombaVacuum device)
+		private bool isUnannounced(RoombaVacuum device)
 		{
-			lock (devicesMutex) return added.Contains(device.blid);
+			lock (devicesMutex) return unannounced.Contains(device.blid);
 		}
 
 		/// <summary>
@@ -455,9 +455,9 @@ namespace SOLNOTEC.Devices
 					announceTimers.Remove(device.blid);
 				}
 
-				// Removing from added is what makes announcing happen once: the report timer and
+				// Removing from unannounced is what makes announcing happen once: the report timer and
 				// the fallback timer can both call this, but only the first gets true.
-				if (disposing || !added.Remove(device.blid)) return;
+				if (disposing || !unannounced.Remove(device.blid)) return;
 			}
 
 			onConsole?.Invoke("announce robot: " + device.Name);
