@@ -254,16 +254,16 @@ namespace SOLNOTEC.Devices
 		/// Post a JSON object to a cloud address
 		/// </summary>
 		/// <param name="address">The address to post to</param>
-		/// <param name="Content">The object to post</param>
+		/// <param name="content">The object to post</param>
 		/// <returns>The response object</returns>
-		private JObject post(string address, JObject Content)
+		private JObject post(string address, JObject content)
 		{
 			onConsole?.Invoke("post: " + address);
 
 			try
 			{
 				SOLNOTEC.Support.SOLNOTECHttp carrier = getCarrier();
-				string text = carrier.postString(address, Content.ToString(Formatting.None),
+				string text = carrier.postString(address, content.ToString(Formatting.None),
 					null, SOLNOTEC.Support.HttpContent.TYPE_JSON);
 
 				if (!carrier.Answered) lastError = "no answer from the iRobot cloud was had - " + carrier.NoAnswerReason;
