@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SOLNOTEC.Tests
 {
-    // Job 5: a robot's model from its SKU. Jobs 7 and 8: a robot's reports turned into status and alerts, and the controls turned into commands.
+    // A robot's model from its SKU, a robot's reports turned into status and alerts, and the controls turned into commands.
     public class ApplianceTests
     {
         readonly List<string> alerts = new List<string>();

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace SOLNOTEC.Tests
 {
-    // Jobs 1 and 2: the cloud login, and the robots it names, against the cloud stand-in on 127.0.0.1
+    // The cloud login, and the robots it names, against the cloud stand-in on 127.0.0.1
     public sealed class CloudTests : IDisposable
     {
         private const string OWNER = "owner@example.com", OWNER_PASSWORD = "s3cret&pw+1";

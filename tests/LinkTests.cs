@@ -13,7 +13,7 @@ using Xunit;
 
 namespace SOLNOTEC.Tests
 {
-    /// <summary>Job 6 (open the robots) and job 8's transport, against the cloud and two robot stand-ins at 127.0.0.2 and .3.</summary>
+    /// <summary>Opening the robots, and the transport of their commands, against the cloud and two robot stand-ins at 127.0.0.2 and .3.</summary>
     public class LinkTests
     {
         const string kitchen = "3C5A8E0B21F74D6C", bedroom = "7B1D3F5A9C2E4B6D";

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace SOLNOTEC.Tests
 {
-    // Job 9: an interlocked page list shows one page through its owner and hides the others.
+    // An interlocked page list shows one page through its owner and hides the others.
     public class PageListTests : ICPLLCOwner
     {
         readonly List<string> calls = new List<string>();
